@@ -116,7 +116,6 @@ namespace Example
             bool outside = w[w.Length - 1] == "outside";
             int last = w.Length - (outside ? 1 : 0);
             Vector3 At(int i) => new Vector3(Number(w[i]), Number(w[i + 1]), Number(w[i + 2]));
-            PaperPalAI pal = FirstLivingPal;
             switch (w[0])
             {
                 case "land":
@@ -132,6 +131,7 @@ namespace Example
                     Manager.SpawnDaytimeEnemiesOutside();
                     return $"{Manager.SpawnedEnemies.Count(e => e != null)} enemies in the round.";
                 case "monster":
+                    // Placed as the game places it, not through SpawnEnemyGameObject, which OnlyPaperPals would turn into a pal.
                     var type = MonsterType(string.Join(" ", w.Skip(1).Take(last - 4)), outside);
                     var monster = Object.Instantiate(type.enemyPrefab, At(last - 3), Quaternion.identity);
                     monster.SetActive(true);
@@ -152,9 +152,11 @@ namespace Example
                 case "pull":
                     Apparatus.EquipItem();
                     return "The apparatus is pulled.";
+                case "status":
+                    return string.Join("\n", Manager.SpawnedEnemies.Where(e => e != null).Select(Status));
             }
-            if (w[0] == "status") return string.Join("\n", Manager.SpawnedEnemies.Where(e => e != null).Select(Status));
             if (!new[] { "hit", "monsterhit", "worm", "kill" }.Contains(w[0])) return "Unknown command: " + w[0];
+            PaperPalAI pal = FirstLivingPal;
             if (pal == null) return "No living pal.";
             var body = pal.GetComponentInChildren<EnemyAICollisionDetect>();
             if (w[0] == "worm")

@@ -30,7 +30,6 @@ namespace PaperPals
         {
             var set = new SpriteSet();
             var missing = new List<string>();
-            Texture2D frontIdle = null;
             for (int d = 0; d < 4; d++)
                 for (int p = 0; p < 8; p++)
                     for (int m = 0; m < 2; m++)
@@ -42,7 +41,6 @@ namespace PaperPals
                             if (m == 0 && p <= (int)Pose.Walk2) missing.Add(name + ".png");
                             continue;
                         }
-                        if (d == 0 && p == 0 && m == 0) frontIdle = tex;
                         var mat = new Material(Shader.Find("HDRP/Lit")) { name = name, mainTexture = tex };
                         // Alpha clipping cuts the figure out of its transparent background.
                         mat.SetFloat("_AlphaCutoffEnable", 1f);
@@ -58,7 +56,8 @@ namespace PaperPals
             set.HasRun = set.Complete(Pose.Run1, Pose.Run2);
             set.HasSneak = set.Complete(Pose.Sneak1, Pose.Sneak2);
             set.HasCrouch = set.Complete(Pose.Crouch);
-            set.Quad = MakeQuad(def.Id, frontIdle.width / (float)frontIdle.height);
+            var front = set.frames[0, (int)Pose.Idle, 0].mainTexture;
+            set.Quad = MakeQuad(def.Id, front.width / (float)front.height);
             set.Ok = true;
             return set;
         }

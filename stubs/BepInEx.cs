@@ -108,7 +108,6 @@ namespace BepInEx.Configuration
             if (read.TryGetValue((section, key), out string text))
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
-            entries.RemoveAll(e => e.Section == section && e.Key == key);
             entries.Add(entry);
             Save();
             return entry;
