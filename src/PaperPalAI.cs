@@ -167,7 +167,7 @@ namespace PaperPals
             {
                 var listener = FindListener();
                 if (listener != null && TrySpeakTo(listener)) return;
-                nextTalkAt = now + 2f;   // nobody in hearing range: try again soon
+                if (listener == null) nextTalkAt = now + 2f;   // nobody in hearing range: try again soon
             }
 
             if (Plugin.AloneMin.Value > 0f)

@@ -178,7 +178,7 @@ namespace PaperPals
                 if (enemyNumber == -2 || enemyNumber == -3) original = null;
                 else if (enemyNumber >= 0 && enemyNumber < __instance.currentLevel.Enemies.Count)
                     original = __instance.currentLevel.Enemies[enemyNumber].enemyType;
-                else original = Plugin.Defs[0].Type;
+                else original = enemyType = Plugin.Defs[0].Type;
             }
             if (original != null && Plugin.Defs.Any(d => d.Type == original)) return true;
 
