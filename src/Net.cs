@@ -152,8 +152,8 @@ namespace PaperPals
                 // The entry is removed before playback, so a clip plays at most once per key.
                 pending.Remove(key);
                 // If the NPC has despawned, the finished clip is discarded without a message.
-                if (nm.SpawnManager.SpawnedObjects.TryGetValue(npcId, out var no) && no != null && no.TryGetComponent<PaperPalAI>(out var demon))
-                    demon.PlayVoice(store.Yaw, store.Volume, store.Rate, store.Pcm);
+                if (nm.SpawnManager.SpawnedObjects.TryGetValue(npcId, out var no) && no != null && no.TryGetComponent<PaperPalAI>(out var pal))
+                    pal.PlayVoice(store.Yaw, store.Volume, store.Rate, store.Pcm);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Voice message: " + ex.Message); }
         }
@@ -168,8 +168,8 @@ namespace PaperPals
                 r.ReadValueSafe(out ulong npcId);
                 r.ReadValueSafe(out Vector3 pos);
                 r.ReadValueSafe(out bool outside);
-                if (nm.SpawnManager.SpawnedObjects.TryGetValue(npcId, out var no) && no != null && no.TryGetComponent<PaperPalAI>(out var demon))
-                    demon.ApplyTeleport(pos, outside);
+                if (nm.SpawnManager.SpawnedObjects.TryGetValue(npcId, out var no) && no != null && no.TryGetComponent<PaperPalAI>(out var pal))
+                    pal.ApplyTeleport(pos, outside);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Teleport message: " + ex.Message); }
         }

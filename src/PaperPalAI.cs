@@ -215,8 +215,8 @@ namespace PaperPals
             if (!Plugin.DebugLog.Value || now < nextDebugAt) return;
             nextDebugAt = now + 10f;
             float dist = -1f;
-            var p1 = GameNetworkManager.Instance?.localPlayerController;
-            if (p1 != null) dist = Vector3.Distance(p1.transform.position, transform.position);
+            var local = GameNetworkManager.Instance?.localPlayerController;
+            if (local != null) dist = Vector3.Distance(local.transform.position, transform.position);
             Plugin.Log.LogInfo($"[Debug] {def.Id} pos={transform.position} state={currentBehaviourStateIndex} outside={isOutside} hp={enemyHP} " +
                 $"panic={panicking} fear={inFear} onNavMesh={agent.isOnNavMesh} vel={agent.velocity.magnitude:0.0} " +
                 $"sprite: enabled={rend != null && rend.enabled} active={board != null && board.gameObject.activeInHierarchy} " +
